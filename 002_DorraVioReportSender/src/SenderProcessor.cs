@@ -274,13 +274,13 @@ namespace DorraVio.ReportSender
             switch (status)
             {
                 case JobStatus.Wait:
-                    sendStatus = SendingStatus.Wait;
+                    sendStatus = SendingStatus.ReadyToSend;
                     break;
                 case JobStatus.Processing:
                     sendStatus = SendingStatus.Sending;
                     break;
                 case JobStatus.Completed:
-                    sendStatus = SendingStatus.Sent;
+                    sendStatus = SendingStatus.Delivered;
                     break;
             }
             _eventListLocker.EnterWriteLock();
@@ -565,7 +565,7 @@ namespace DorraVio.ReportSender
                     {
                         // Wait events are never reported. A package with only Wait events counts
                         // as done and is removed.
-                        SendingEvent[] sendingEvents = package.Where(t => t.SendStatus != SendingStatus.Wait)
+                        SendingEvent[] sendingEvents = package.Where(t => t.SendStatus != SendingStatus.ReadyToSend)
                             .Select(t => new SendingEvent
                             {
                                 SendStatus = t.SendStatus,
