@@ -242,7 +242,7 @@ namespace ReportSender.Tests
         [Fact]
         public void Schedule_WindowAcrossMidnightAllowsSending()
         {
-            Start($"SendingSchedule={DateTime.Now.AddMinutes(-2):HH:mm}-{DateTime.Now.AddMinutes(-3):HH:mm}");
+            Start($"SendingSchedule={DateTime.Now.AddMinutes(3):HH:mm}-{DateTime.Now.AddMinutes(2):HH:mm}");
             WaitFor(() => Jobs().Any());
         }
 
