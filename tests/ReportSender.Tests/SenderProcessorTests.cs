@@ -123,7 +123,8 @@ namespace ReportSender.Tests
 
             Start("SendAttempts=5");
             WaitFor(() => ReportedEvents().Contains("\"SendStatus\":-1"));
-            WaitFor(() => Jobs().Single().AttemptCount == 2);
+            WaitFor(() => Jobs().Single().AttemptCount != 1);
+            Assert.Equal(2, Jobs().Single().AttemptCount);
         }
 
         [Fact]
