@@ -232,12 +232,12 @@ namespace ReportSender.Tests
             {
                 { "SleepTimeInterval", "1000" }, { "SendAttempts", "11" }, { "SendAttemptInterval", "-1" }
             }, new Logger());
-            int Field(string name) => (int)typeof(SenderProcessor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(processor);
+            object Field(string name) => typeof(SenderProcessor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(processor);
             Assert.Equal(1000 * 60 * 5, Field("_sleepInterval"));
             Assert.Equal(3, Field("_sendAttempts"));
             Assert.Equal(1000 * 60 * 10, Field("_sendAttemptInterval"));
             Assert.Equal(0, Field("_keepDeliveredFilesDays"));
-            Assert.True(Directory.Exists(Path.Combine(Path.GetTempPath(), "DorraVio.ReportSender", "Delivered")));
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "DorraVio.ReportSender"), Field("_taskDir"));
         }
 
         [Fact]
