@@ -73,9 +73,15 @@ namespace ReportSender.Tests
             Processor(settings).Start();
         }
 
+        private static void Save<T>(string path, List<T> list)
+        {
+            using (FileStream file = File.Create(path))
+                new XmlSerializer(typeof(List<T>)).Serialize(file, list);
+        }
+
         private static List<T> Read<T>(string path)
         {
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < 50 && File.Exists(path); i++)
             {
                 try
                 {
@@ -200,13 +206,11 @@ namespace ReportSender.Tests
         [Fact]
         public void UpdateThread_ReportsSavedEventsToTheApiServer()
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(List<PackageEvent>));
-            using (FileStream file = File.Create(Path.Combine(_dataPath, "events.list")))
-                serializer.Serialize(file, new List<PackageEvent>
-                {
-                    new PackageEvent { ClientId = 1, PackageId = 5, SendStatus = SendingStatus.Delivered, EventTime = DateTime.UtcNow, Description = "sent" },
-                    new PackageEvent { ClientId = 1, PackageId = 6, SendStatus = SendingStatus.ReadyToSend, EventTime = DateTime.UtcNow }
-                });
+            Save(Path.Combine(_dataPath, "events.list"), new List<PackageEvent>
+            {
+                new PackageEvent { ClientId = 1, PackageId = 5, SendStatus = SendingStatus.Delivered, EventTime = DateTime.UtcNow, Description = "sent" },
+                new PackageEvent { ClientId = 1, PackageId = 6, SendStatus = SendingStatus.ReadyToSend, EventTime = DateTime.UtcNow }
+            });
             Packages();
             Start();
             WaitFor(() => !Events().Any());
@@ -250,14 +254,12 @@ namespace ReportSender.Tests
         [Fact]
         public void FileThread_ResetsChangedDestination_DropsUnlistedJobsNotInTheFaxService()
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(List<SendingJob>));
-            using (FileStream file = File.Create(Path.Combine(_dataPath, "jobs.list")))
-                serializer.Serialize(file, new List<SendingJob>
-                {
-                    new SendingJob(1, 1, "old", DestinationTypes.Fax) { Status = JobStatus.Error, AttemptCount = 3, LastAttempt = DateTime.Now },
-                    new SendingJob(1, 8, "555 0108", DestinationTypes.Fax),
-                    new SendingJob(1, 9, "555 0109", DestinationTypes.Fax) { Id = "F9", Status = JobStatus.Processing, LastAttempt = DateTime.Now }
-                });
+            Save(Path.Combine(_dataPath, "jobs.list"), new List<SendingJob>
+            {
+                new SendingJob(1, 1, "old", DestinationTypes.Fax) { Status = JobStatus.Error, AttemptCount = 3, LastAttempt = DateTime.Now },
+                new SendingJob(1, 8, "555 0108", DestinationTypes.Fax),
+                new SendingJob(1, 9, "555 0109", DestinationTypes.Fax) { Id = "F9", Status = JobStatus.Processing, LastAttempt = DateTime.Now }
+            });
             Start();
             WaitFor(() => Jobs().Count == 2);
             Assert.Equal("555 0101", Jobs().Single(t => t.PackageId == 1).Destination);
