@@ -287,9 +287,9 @@ namespace DorraVio.ReportSender
             PackageEvent curEvent = _eventList.Where(t => t.ClientId == job.ClientId
                                                         && t.PackageId == job.PackageId)
                 .OrderByDescending(t => t.EventTime).FirstOrDefault();
-            // A new event is added only if the package has none yet, or if both its status and its
-            // description differ from the latest event.
-            bool isAdded = curEvent == null || (curEvent.SendStatus != sendStatus && curEvent.Description != description);
+            // A new event is added only if the package has none yet, or if its status or its
+            // description differs from the latest event.
+            bool isAdded = curEvent == null || (curEvent.SendStatus != sendStatus || curEvent.Description != description);
             if (isAdded)
             {
                 _eventList.Add(new PackageEvent
@@ -757,17 +757,17 @@ namespace DorraVio.ReportSender
                 Directory.CreateDirectory(_taskDir);
 
             XmlSerializer serializer = new XmlSerializer(typeof(List<SendingJob>));
-            using (FileStream file = new FileStream(_jobsFile, FileMode.Create))
+            try
             {
-                try
+                using (FileStream file = new FileStream(_jobsFile, FileMode.Create))
                 {
                     serializer.Serialize(file, _jobList);
                 }
-                catch (Exception e)
-                {
-                    _logger.WriteError("Job saving", e);
-                    return false;
-                }
+            }
+            catch (Exception e)
+            {
+                _logger.WriteError("Job saving", e);
+                return false;
             }
             return true;
         }
@@ -814,17 +814,17 @@ namespace DorraVio.ReportSender
                 Directory.CreateDirectory(_taskDir);
 
             XmlSerializer serializer = new XmlSerializer(typeof(List<PackageEvent>));
-            using (FileStream file = new FileStream(_eventsFile, FileMode.Create))
+            try
             {
-                try
+                using (FileStream file = new FileStream(_eventsFile, FileMode.Create))
                 {
                     serializer.Serialize(file, _eventList);
                 }
-                catch (Exception e)
-                {
-                    _logger.WriteError("Events saving", e);
-                    return false;
-                }
+            }
+            catch (Exception e)
+            {
+                _logger.WriteError("Events saving", e);
+                return false;
             }
             return true;
         }

@@ -204,6 +204,25 @@ namespace ReportSender.Tests
         }
 
         [Fact]
+        public void JobEvent_NewStatusWithTheSameDescriptionIsRecorded()
+        {
+            SenderProcessor processor = Processor();
+            MethodInfo addJobEvent = typeof(SenderProcessor).GetMethod("AddJobEvent", BindingFlags.NonPublic | BindingFlags.Instance);
+            SendingJob job = new SendingJob(1, 1, "555 0101", DestinationTypes.Fax);
+            addJobEvent.Invoke(processor, new object[] { job, JobStatus.Processing, "" });
+            addJobEvent.Invoke(processor, new object[] { job, JobStatus.Completed, "" });
+            Assert.Equal(SendingStatus.Delivered, Events().Last().SendStatus);
+        }
+
+        [Fact]
+        public void UnwritableJobsFile_IsLoggedAndTheFaxIsStillSent()
+        {
+            Directory.CreateDirectory(Path.Combine(_dataPath, "jobs.list"));
+            Start();
+            WaitFor(() => Events().Any(t => t.SendStatus == SendingStatus.Delivered));
+        }
+
+        [Fact]
         public void UpdateThread_ReportsSavedEventsToTheApiServer()
         {
             Save(Path.Combine(_dataPath, "events.list"), new List<PackageEvent>
