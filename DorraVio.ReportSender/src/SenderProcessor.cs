@@ -73,9 +73,9 @@ namespace DorraVio.ReportSender
                 logSuffix += Environment.NewLine + "UpdateThread is working";
 
 
-            TimeSpan nowts = DateTime.Now.TimeOfDay;
+            TimeSpan now = DateTime.Now.TimeOfDay;
             if (_sendingSchedules.Any() &&
-                !_sendingSchedules.Any(t => nowts >= t.Start && nowts <= t.Stop))
+                !_sendingSchedules.Any(t => now >= t.Start && now <= t.Stop))
             {
                 _logger.WriteStatus("SCHEDULER is not possible" + logSuffix);
                 return false;
@@ -120,30 +120,30 @@ namespace DorraVio.ReportSender
             string sendingScheduleString = configs["SendingSchedule"];
             if (!string.IsNullOrEmpty(sendingScheduleString))
             {
-                string[] nexttimes;
-                TimeSpan stArt, stOp;
-                foreach (string nowtime in sendingScheduleString.Split(';'))
+                string[] times;
+                TimeSpan start, stop;
+                foreach (string window in sendingScheduleString.Split(';'))
                 {
-                    nexttimes = nowtime.Split('-');
-                    if (nexttimes.Length == 2 && 
-                        TimeSpan.TryParse(nexttimes[0], out stArt) && 
-                        TimeSpan.TryParse(nexttimes[1], out stOp))
+                    times = window.Split('-');
+                    if (times.Length == 2 && 
+                        TimeSpan.TryParse(times[0], out start) && 
+                        TimeSpan.TryParse(times[1], out stop))
                     {
                         // A window that crosses midnight is split in two. For example,
                         // "22:00-06:00" becomes 22:00-23:59:59 plus 00:00-06:00.
-                        if (stArt > stOp)
+                        if (start > stop)
                         {
-                            _sendingSchedules.Add(new SendingSchedule {Start = stArt, Stop = new TimeSpan(23, 59, 59)});
-                            stArt = new TimeSpan(0, 0, 0);
+                            _sendingSchedules.Add(new SendingSchedule {Start = start, Stop = new TimeSpan(23, 59, 59)});
+                            start = new TimeSpan(0, 0, 0);
                         }
-                        _sendingSchedules.Add(new SendingSchedule { Start = stArt, Stop = stOp });
+                        _sendingSchedules.Add(new SendingSchedule { Start = start, Stop = stop });
                     }
                 }
             }
 
             NameValueCollection section = (NameValueCollection)ConfigurationManager.GetSection("FaxSender");
             _faxSender = new FaxService(section, _logger);
-            _faxSender.JobStatusUpdated += SenderOnOnJobStatusUpdate;
+            _faxSender.JobStatusUpdated += FaxSenderOnJobStatusUpdated;
 
             _taskDir = configs["DataPath"];
             if (!string.IsNullOrEmpty(_taskDir))
@@ -180,7 +180,7 @@ namespace DorraVio.ReportSender
         /// Raised by the fax service, possibly on its own thread. The read lock covers only the
         /// lookup, so lockList is true and ProcessJobStatus takes the write lock itself.
         /// </summary>
-        private void SenderOnOnJobStatusUpdate(object sender, JobStatusEventArgs e)
+        private void FaxSenderOnJobStatusUpdated(object sender, JobStatusEventArgs e)
         {
             _jobListLocker.EnterReadLock();
             SendingJob job = _jobList.FirstOrDefault(t => t.Id == e.JobId);
@@ -417,7 +417,7 @@ namespace DorraVio.ReportSender
                                 SaveJobs();
 
                             // Read the shared data.
-                            bool newJobsAny = _jobList.Any();
+                            bool anyJobs = _jobList.Any();
 
                             // Release the writer lock.
                             _jobListLocker.ExitWriteLock();
@@ -426,7 +426,7 @@ namespace DorraVio.ReportSender
                                 break;
 
                             // Wakes the process thread whenever any job exists, not only new ones.
-                            if (newJobsAny)
+                            if (anyJobs)
                             {
                                 _processEvent.Set();
                             }
@@ -450,7 +450,7 @@ namespace DorraVio.ReportSender
             string fileNameValue = file.FileName;
 
             string newFileName = "";
-            bool isvalid = false;
+            bool hasInvalidChars = false;
             foreach (char c in fileNameValue)
             {
                 if (!invalidPathChars.Contains(c))
@@ -461,10 +461,10 @@ namespace DorraVio.ReportSender
                 {
                     // Set when at least one character was removed, so the original name gets
                     // logged.
-                    isvalid = true;
+                    hasInvalidChars = true;
                 }
             }
-            if (isvalid)
+            if (hasInvalidChars)
                 _logger.WriteError("Bad file name - " + file.FileName, null);
 
             file.FileName = newFileName;
