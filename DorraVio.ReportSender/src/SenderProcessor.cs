@@ -134,7 +134,7 @@ namespace DorraVio.ReportSender
                         if (start > stop)
                         {
                             _sendingSchedules.Add(new SendingSchedule {Start = start, Stop = new TimeSpan(23, 59, 59)});
-                            start = new TimeSpan(0, 0, 0);
+                            start = TimeSpan.Zero;
                         }
                         _sendingSchedules.Add(new SendingSchedule { Start = start, Stop = stop });
                     }
@@ -163,8 +163,7 @@ namespace DorraVio.ReportSender
             // the user temp path is used.
             if (string.IsNullOrEmpty(_taskDir))
             {
-                Assembly currentassembly = System.Reflection.Assembly.GetExecutingAssembly();
-                _taskDir = Path.Combine(Path.GetTempPath(), currentassembly.GetName().Name); // temp dir
+                _taskDir = Path.Combine(Path.GetTempPath(), Assembly.GetExecutingAssembly().GetName().Name); // temp dir
                 Directory.CreateDirectory(_taskDir);
             }
 
@@ -269,8 +268,8 @@ namespace DorraVio.ReportSender
         /// </summary>
         private bool AddJobEvent(SendingJob job, JobStatus status, string description)
         {
-            // Statuses without a mapping are stored as -1.
-            SendingStatus sendStatus = (SendingStatus)(-1);
+            // Statuses without a mapping are stored as Error.
+            SendingStatus sendStatus = SendingStatus.Error;
             switch (status)
             {
                 case JobStatus.Wait:
@@ -447,11 +446,9 @@ namespace DorraVio.ReportSender
         private void ValidFileName(SendingFile file)
         {
             char[] invalidPathChars = Path.GetInvalidPathChars();
-            string fileNameValue = file.FileName;
-
             string newFileName = "";
             bool hasInvalidChars = false;
-            foreach (char c in fileNameValue)
+            foreach (char c in file.FileName)
             {
                 if (!invalidPathChars.Contains(c))
                 {
@@ -677,7 +674,7 @@ namespace DorraVio.ReportSender
                 {
                     // A read-only flag causes access denied errors, so it is cleared before the
                     // next try.
-                    if (((FileAttributes.ReadOnly & File.GetAttributes(path)) == FileAttributes.ReadOnly))
+                    if ((FileAttributes.ReadOnly & File.GetAttributes(path)) == FileAttributes.ReadOnly)
                         File.SetAttributes(path, FileAttributes.Normal);
                     _logger.WriteError("Archive File", e);
                     Thread.Sleep(100);
